@@ -1,0 +1,10 @@
+using Microsoft.Win32;
+
+namespace WUL.Reg
+{
+    enum RegExpireType
+    {
+        Time,
+        Count
+    }
+}

@@ -1,0 +1,7 @@
+namespace Syromex.UpgradeWrap.Helpers
+{
+    internal struct IUnknownStruct
+    {
+        public System.IntPtr pvtbl;
+    }
+}

@@ -1,0 +1,11 @@
+namespace Syromex.UpgradeWrap.Tasks
+{
+    public enum AsyncTaskState
+    {
+        None,
+        Waiting,
+        Working,
+        Completed,
+        End
+    }
+}

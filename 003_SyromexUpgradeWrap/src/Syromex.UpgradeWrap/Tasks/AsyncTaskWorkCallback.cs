@@ -1,0 +1,4 @@
+namespace Syromex.UpgradeWrap.Tasks
+{
+    public delegate bool AsyncTaskWorkCallback(AsyncTask sender, object userState);
+}

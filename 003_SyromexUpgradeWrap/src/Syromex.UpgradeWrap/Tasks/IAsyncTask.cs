@@ -1,0 +1,26 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Syromex.UpgradeWrap.Tasks
+{
+    [ComImport]
+    [Guid("4E3A6D91-641A-4356-8EAA-F8013060D8C7")]
+    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    public interface IAsyncTask : IAsyncResult, IAsyncTaskEvents
+    {
+        AsyncTaskState State { get; }
+        Boolean IsSuccessCompleted { get; }
+        Boolean IsCancelled { get; }
+
+        Object Result { get; }
+        int ErrorCode { get; }
+        string ErrorText { get; }
+        Exception Error { get; }
+        void Cancel();
+        bool WaitDone();
+        bool WaitDone(int millisecondsTimeout);
+
+        TaskCompletedStatus CompletedStatus { get; }
+        AsyncTaskCompletedEventArgs GetCompletedEventArgs();
+    }
+}

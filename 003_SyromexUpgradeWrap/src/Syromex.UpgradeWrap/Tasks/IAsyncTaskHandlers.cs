@@ -1,0 +1,25 @@
+using System;
+using System.Runtime.InteropServices;
+using Syromex.UpgradeWrap.Helpers;
+
+namespace Syromex.UpgradeWrap.Tasks
+{
+    [ComImport]
+    [Guid("8E5A4141-E55F-4CFB-B134-4895E0E08E06")]
+    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    [ComVisible(true)]
+    public interface IAsyncTaskHandlers
+    {
+        [DispId(1)]
+        void ProgressChanged(object sender, IProgressChangedEventArgs e);
+
+        [DispId(2)]
+        void Completed(object sender, AsyncTaskCompletedEventArgs e);
+
+        [DispId(3)]
+        void StateChanged(object sender, EventArgs e);
+
+        [DispId(4)]
+        void Canceling(object sender, EventArgs e);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Syromex.UpgradeWrap.Tasks
+{
+    public interface IMultiAsyncTask
+    {
+        IAsyncTask[] Tasks { get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Syromex.UpgradeWrap.Tasks
+{
+    public enum TaskCompletedStatus
+    {
+        Unknown,
+        Success,
+        Failed,
+        Timeout,
+        Cancelled
+    }
+}
