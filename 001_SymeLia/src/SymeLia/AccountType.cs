@@ -1,0 +1,9 @@
+namespace Syromex.AntiPiracy
+{
+    public enum AccountType
+    {
+        RegCode,
+        WID,
+        WAF
+    }
+}

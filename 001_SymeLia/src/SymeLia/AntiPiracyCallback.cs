@@ -1,0 +1,4 @@
+namespace Syromex.AntiPiracy
+{
+    public delegate void AntiPiracyCallback(object sender, AntiPiracyEventArgs e);
+}

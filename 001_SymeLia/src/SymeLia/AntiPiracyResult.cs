@@ -1,0 +1,9 @@
+namespace Syromex.AntiPiracy
+{
+    public enum AntiPiracyResult
+    {
+        Success,
+        Failure,
+        Piracy
+    }
+}

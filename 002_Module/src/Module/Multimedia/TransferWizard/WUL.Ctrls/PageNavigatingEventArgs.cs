@@ -1,0 +1,7 @@
+using System;
+
+namespace WUL.Ctrls {
+	public class PageNavigatingEventArgs : EventArgs
+	{
+	}
+}
