@@ -15,7 +15,7 @@ namespace Syromex.UpgradeWrap
         private static bool bQueryUpgradeError = false;
         private static bool bDebug = false;
         private static string language;
-        private static string portPath = @"C:\ProgramData\syromex\ModuleUpgrade\";
+        private static string portPath = Const.rootFolder;
         private static string app_id;
         private static string sku;
         private static int s_requestTimeOutSec = 30;

@@ -50,7 +50,7 @@ namespace Syromex.UpgradeWrap.Tasks
 
         private void CheckStart()
         {
-            if (this.State == TaskState.Default)
+            if (this.State == AsyncTaskState.None)
             {
                 this.Start();
             }

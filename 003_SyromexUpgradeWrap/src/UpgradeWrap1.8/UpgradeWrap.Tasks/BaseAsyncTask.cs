@@ -72,7 +72,7 @@ namespace Syromex.UpgradeWrap.Tasks
             {
                 this.DoComplete();
             }
-            else if (this.taskState == AsyncTaskState.Stopped ||
+            else if (this.taskState == AsyncTaskState.None ||
                      this.taskState == AsyncTaskState.Waiting)
             {
                 ThreadPool.QueueUserWorkItem(this.DoComplete);

@@ -23,7 +23,7 @@ namespace Syromex.UpgradeWrap.Helpers
         /// </summary>
         /// <param name="This"> 一个流</param>
         /// <param name="destinationPath">指定目标文件,该文件如果不存在，则创建文件;如果存在，则增量覆盖</param>
-        public static void CopyTo(this Stream This, string destinationPath, int bufferSize)
+        public static void CopyTo(this Stream This, string destinationPath, int bufferSize = DefaultBufferSize)
         {
             using (Stream destination = File.Create(destinationPath))
             {
