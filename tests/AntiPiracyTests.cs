@@ -32,18 +32,19 @@ namespace Syromex.Tests
         }
 
         [Fact]
-        public void OnlineCheckWithRegCodeIsNotPassed()
+        public void OnlineCheckWithRegCodeIsRefusedByTheLicenceServer()
         {
             AntiPiracyMgr mgr = AntiPiracyMgr.Instance;
             mgr.Timeout = TimeSpan.FromSeconds(10);
             AntiPiracyResult result = AntiPiracyResult.Success;
 
             AntiPiracyEventArgs e = Raised(() => result = mgr.DoOnlineCheck("app-key", "app-secret", AccountType.RegCode, "user", 1001));
-            Assert.Equal(AntiPiracyResult.Failure, result);
-            Assert.Equal(AntiPiracyResult.Failure, e.Result);
+            Assert.Equal(AntiPiracyResult.Piracy, result);
+            Assert.Equal(AntiPiracyResult.Piracy, e.Result);
+            Assert.Equal(40001, (int)e.ErrorCode);
 
             e = Raised(() => mgr.OnlineCheck("app-key", "app-secret", AccountType.RegCode, "other-user", 1001));
-            Assert.Equal(AntiPiracyResult.Failure, e.Result);
+            Assert.Equal(AntiPiracyResult.Piracy, e.Result);
             Assert.False(e.CheckOnline);
         }
 
