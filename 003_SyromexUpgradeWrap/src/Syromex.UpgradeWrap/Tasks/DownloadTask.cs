@@ -55,7 +55,6 @@ namespace Syromex.UpgradeWrap.Tasks
                 }
             }
 
-            this.OnProgress(100);
             return true;
         }
 
