@@ -115,6 +115,14 @@ namespace Syromex.Tests
             Assert.Equal(3, items.Count);
             Assert.Equal(TaskCompletedStatus.Failed, multi.CompletedStatus);
             Assert.Equal("second failed", multi.ErrorText);
+
+            var notStarting = new WorkTask(t => true);
+            notStarting.StateChanged += (s, e) => { throw new InvalidOperationException("cannot start"); };
+            var throwing = new MultiAsyncTask(null, null);
+            throwing.Add(notStarting);
+            throwing.Start();
+            Assert.False(throwing.WaitDone(10000));
+            Assert.Equal("cannot start", throwing.ErrorText);
         }
 
         [Fact]
@@ -180,6 +188,7 @@ namespace Syromex.Tests
                 tasks.Add(task);
                 scheduler.Add(task);
             }
+            Assert.Null(scheduler.Find<DummyAsyncTask>(d => d.IsSuccess));
 
             Assert.True(AsyncTask.WaitAll(tasks.ToArray(), 10000));
             Assert.All(tasks, t => Assert.True(t.IsSuccessCompleted));

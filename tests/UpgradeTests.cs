@@ -63,6 +63,9 @@ namespace Syromex.Tests
             IAsyncTask task = UpgradeInterface.OnAsynQueryUpgrade(new Dictionary<string, string> { { Recovery, "2.1.0" } });
             Assert.True(task.WaitDone(60000));
             Assert.Empty(JObject.Parse(File.ReadAllText(Path.Combine(AppPath, "Response"))).Properties());
+
+            Assert.True(UpgradeInterface.OnQueryUpgrade(new Dictionary<string, string> { { Recovery, "1.0" } }));
+            Assert.Equal("2.1.0", (string)JObject.Parse(File.ReadAllText(Path.Combine(AppPath, "Response")))[Recovery]["module_version_name"]);
         }
 
         [Fact]

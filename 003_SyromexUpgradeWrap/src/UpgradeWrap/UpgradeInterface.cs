@@ -435,7 +435,7 @@ namespace Syromex.UpgradeWrap
             foreach (KeyValuePair<string, string> item in moduleId2Ver)
             {
                 version = new Version(item.Value);
-                moduleId2LegalVer[item.Key] = version.ToString(3);
+                moduleId2LegalVer[item.Key] = new Version(version.Major, version.Minor, Math.Max(version.Build, 0)).ToString();
             }
             return moduleId2LegalVer;
         }

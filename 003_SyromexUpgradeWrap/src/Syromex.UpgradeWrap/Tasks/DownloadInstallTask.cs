@@ -50,8 +50,10 @@ namespace Syromex.UpgradeWrap.Tasks
             if (result)
             {
                 List<ModuleUpgradeInfo> upgradeInfos = upgradeTask.UpgradeInfos;
-                if (upgradeInfos != null)
+                if (upgradeInfos != null && upgradeInfos.Count > 0)
                     upgradeInfo = upgradeInfos[0];
+                else
+                    result = false;
             }
             else
             {

@@ -70,6 +70,8 @@ namespace Syromex.UpgradeWrap.Tasks
                 catch (Exception e)
                 {
                     Trace.WriteLine("MultiAsync Task Execute Error: " + e.ToString());
+                    this.IsSuccess = false;
+                    this.Error = e;
                 }
 
                 procCount++;

@@ -65,6 +65,7 @@ namespace Syromex.UpgradeWrap.Helpers
                 if (riid == IID_IUnknown)
                 {
                     ppvObject = This;
+                    this.saveVtbl.AddRef(This);
                     return S_OK;
                 }
 

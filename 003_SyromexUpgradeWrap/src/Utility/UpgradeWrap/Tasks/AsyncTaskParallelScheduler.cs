@@ -65,7 +65,7 @@ namespace Syromex.UpgradeWrap.Tasks
                     foreach (AsyncTask item in workingTasks)
                     {
                         T t = item as T;
-                        if (pred(t))
+                        if (t != null && pred(t))
                         {
                             return t;
                         }
@@ -76,7 +76,7 @@ namespace Syromex.UpgradeWrap.Tasks
                     foreach (AsyncTask item in taskQueue)
                     {
                         T t = item as T;
-                        if (pred(t))
+                        if (t != null && pred(t))
                         {
                             return t;
                         }

@@ -28,8 +28,8 @@ namespace Syromex.UpgradeWrap.Helpers
                     return;
                 }
                 FileSecurity fSecurity = fileInfo.GetAccessControl();
-                fSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
-                fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
+                fSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.Modify, AccessControlType.Allow));
+                fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.Modify, AccessControlType.Allow));
                 fileInfo.SetAccessControl(fSecurity);
             }
             catch (Exception)
@@ -53,8 +53,8 @@ namespace Syromex.UpgradeWrap.Helpers
                 DirectorySecurity dSecurity = dir.GetAccessControl(AccessControlSections.All);
                 // Add the FileSystemAccessRule to the security settings.
                 InheritanceFlags inherits = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-                FileSystemAccessRule dfsAccessRule = new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, inherits, PropagationFlags.None, AccessControlType.Allow);
-                FileSystemAccessRule dfsAccessRuleForUsers = new FileSystemAccessRule("Users", FileSystemRights.FullControl, inherits, PropagationFlags.None, AccessControlType.Allow);
+                FileSystemAccessRule dfsAccessRule = new FileSystemAccessRule("Everyone", FileSystemRights.Modify, inherits, PropagationFlags.None, AccessControlType.Allow);
+                FileSystemAccessRule dfsAccessRuleForUsers = new FileSystemAccessRule("Users", FileSystemRights.Modify, inherits, PropagationFlags.None, AccessControlType.Allow);
                 bool isModified = false;
                 dSecurity.ModifyAccessRule(AccessControlModification.Add, dfsAccessRule, out isModified);
                 dSecurity.ModifyAccessRule(AccessControlModification.Add, dfsAccessRuleForUsers, out isModified);
@@ -228,7 +228,7 @@ namespace Syromex.UpgradeWrap.Helpers
                 using (StreamReader sr = new StreamReader(s, encoding))
                 {
                     string content = sr.ReadToEnd();
-                    updateModuleId2Ver = JsonConvert.DeserializeObject<Dictionary<string, string>>(content);
+                    updateModuleId2Ver = JsonConvert.DeserializeObject<Dictionary<string, string>>(content) ?? updateModuleId2Ver;
                 }
             }
             return updateModuleId2Ver;
@@ -346,7 +346,7 @@ namespace Syromex.UpgradeWrap.Helpers
                 using (StreamReader sr = new StreamReader(s, encoding))
                 {
                     string content = sr.ReadToEnd();
-                    ret = JsonConvert.DeserializeObject<Dictionary<String, ModuleUpgradeInfo>>(content);
+                    ret = JsonConvert.DeserializeObject<Dictionary<String, ModuleUpgradeInfo>>(content) ?? ret;
                 }
             }
             return ret;
@@ -392,7 +392,7 @@ namespace Syromex.UpgradeWrap.Helpers
                 using (StreamReader sr = new StreamReader(s, encoding))
                 {
                     string content = sr.ReadToEnd();
-                    parameters = JsonConvert.DeserializeObject<DisplayParameters>(content);
+                    parameters = JsonConvert.DeserializeObject<DisplayParameters>(content) ?? parameters;
                 }
             }
             return parameters;

@@ -73,9 +73,10 @@ namespace Syromex.UpgradeWrap.Tasks
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                System.Diagnostics.Trace.WriteLine(ex.ToString(), "AppUpgradeTask.OnWork");
+                bRet = false;
             }
             System.Diagnostics.Trace.WriteLine(" end:" + bRet, "AppUpgradeTask.OnWork");
 
