@@ -33,6 +33,7 @@ namespace Syromex.UpgradeWrap
         private List<ModuleUpgradeInfo> upgradeInfos;
 
         private string strResponse;
+        private Decoder responseDecoder = Encoding.UTF8.GetDecoder();
         private string appId;
         private bool isAutoUpgrade;
         private bool isSaveResponse;
@@ -214,7 +215,9 @@ namespace Syromex.UpgradeWrap
         private int OnGetWriteData(byte[] buf, int size, int nmemb, object extraData)
         {
 
-            strResponse += Encoding.UTF8.GetString(buf);
+            char[] chars = new char[responseDecoder.GetCharCount(buf, 0, buf.Length)];
+            responseDecoder.GetChars(buf, 0, buf.Length, chars, 0);
+            strResponse += new string(chars);
             return size * nmemb;
         }
 

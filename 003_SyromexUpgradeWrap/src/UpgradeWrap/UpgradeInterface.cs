@@ -33,7 +33,7 @@ namespace Syromex.UpgradeWrap
         static string s_launchAppPath;
         static string s_launchArguments;
         static string s_KillAppPath;
-        static Dictionary<string, string> updateingModuleId2Ver;
+        static Dictionary<string, string> updateingModuleId2Ver = new Dictionary<string, string>();
 
         #region Interface
 
@@ -83,13 +83,13 @@ namespace Syromex.UpgradeWrap
                 RecordFileHelper.InitPath(app_id);
                 ClientFolder();
                 RecordFileHelper.DeleteOldFile();
-                ResourceRelease();
                 s_KillAppPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
 
                 if (File.Exists(Path.Combine(s_KillAppPath, "UpgradeDebug")))
                 {
                     bDebug = true;
                 }
+                ResourceRelease();
 
                 UpgradeInterface.app_id = app_id;                
                 UpgradeInterface.sku = sku;
@@ -140,8 +140,8 @@ namespace Syromex.UpgradeWrap
             updateingModuleId2Ver = new Dictionary<string, string>();
             WASNewUpgradeTask task = new WASNewUpgradeTask(app_id, language, sku, VersionLegalize(moduleId2Ver),
                 s_requestTimeOutSec, true, true, true);
-            task.Start();
             task.Completed += OnUpgradeQueryTaskCompleted;
+            task.Start();
             return task;
         }
 
@@ -174,7 +174,7 @@ namespace Syromex.UpgradeWrap
             if (info != null && info.force_upgrade != 0 && !info.isInstalled)
             {
                 updateingModuleId2Ver.Add(info.module_id, info.module_version_name);
-                AppUpgradeTask upgradeTask = new AppUpgradeTask(app_id, info, installArguments, portPath, s_requestTimeOutSec, bDebug);
+                AppUpgradeTask upgradeTask = new AppUpgradeTask(app_id, info, installArguments, portPath, s_downloadTimeOutSec, bDebug);
                 upgradeTask.Completed += upgradeTask_Completed;
                 upgradeTask.Start();
                 return upgradeTask;

@@ -11,30 +11,32 @@ namespace Syromex.UpgradeWrap.Helpers
         public static int RequestService(string packagePath, string arguments, string portPath)
         {
             int cc = 0;
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            string PortFilePath = File.ReadAllText(Path.Combine(portPath, "port"));
-            int port = Int32.Parse(PortFilePath);
-            IPEndPoint ip = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
-
-            EndPoint serverEP = ip;
-            if (string.IsNullOrEmpty(arguments))
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
-                arguments = "test";
-            }
-            string msg = packagePath + " \n " + arguments + " \n Admin \n " + Process.GetCurrentProcess().Id;
-            byte[] data = System.Text.Encoding.UTF8.GetBytes(msg);
-            socket.SendTo(data, serverEP);
+                string PortFilePath = File.ReadAllText(Path.Combine(portPath, "port"));
+                int port = Int32.Parse(PortFilePath);
+                IPEndPoint ip = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
 
-            byte[] recvData = new byte[1024];
-            int data1 = socket.ReceiveFrom(recvData, ref serverEP);
-            var receiveMsg = System.Text.Encoding.ASCII.GetString(recvData, 0, data1);
-            System.Diagnostics.Trace.WriteLine("Server: " + receiveMsg, "ClientSocket.RequestService");
+                EndPoint serverEP = ip;
+                if (string.IsNullOrEmpty(arguments))
+                {
+                    arguments = "test";
+                }
+                string msg = packagePath + " \n " + arguments + " \n Admin \n " + Process.GetCurrentProcess().Id;
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(msg);
+                socket.SendTo(data, serverEP);
 
-            //ret <ok>:1234 or <err> procId must be not 0
-            if (receiveMsg.Contains("<ok>:"))
-            {
-                var PidText = receiveMsg.Replace("<ok>:", "");
-                cc = Int32.Parse(PidText);
+                byte[] recvData = new byte[1024];
+                int data1 = socket.ReceiveFrom(recvData, ref serverEP);
+                var receiveMsg = System.Text.Encoding.ASCII.GetString(recvData, 0, data1);
+                System.Diagnostics.Trace.WriteLine("Server: " + receiveMsg, "ClientSocket.RequestService");
+
+                //ret <ok>:1234 or <err> procId must be not 0
+                if (receiveMsg.Contains("<ok>:"))
+                {
+                    var PidText = receiveMsg.Replace("<ok>:", "");
+                    cc = Int32.Parse(PidText);
+                }
             }
             return cc;
         }

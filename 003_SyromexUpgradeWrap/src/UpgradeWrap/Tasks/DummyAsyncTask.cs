@@ -25,6 +25,7 @@ namespace Syromex.UpgradeWrap.Tasks
             this.result = isSuccess;
             this.IsSuccess = isSuccess;
             this.userState = userState;
+            this.ErrorText = errorText;
             this.completed += completed;
         }
 

@@ -374,7 +374,14 @@ namespace Syromex.UpgradeWrap.Tasks
                 {
                     eh(this, e);
                 }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex, "BaseAsyncTask.Completed Error");
+            }
 
+            try
+            {
                 this.FireCompletedCallbacks();
             }
             catch (Exception ex)
@@ -567,15 +574,17 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             if (completed != null)
             {
+                bool isCompleted;
                 lock (this.invokeSyncObject)
                 {
-                    if (!this.completedCallbacks.ContainsKey(completed))
+                    isCompleted = this.isCompleted;
+                    if (!isCompleted && !this.completedCallbacks.ContainsKey(completed))
                     {
                         this.completedCallbacks.Add(completed, userState);
                     }
                 }
 
-                if (this.isCompleted)
+                if (isCompleted)
                 {
                     completed.BeginInvoke(
                         this,

@@ -44,7 +44,7 @@ namespace Syromex.UpgradeWrap.Helpers
             catch (Exception ex)
             {
                 isUnKnowLen = true;
-                Trace.Write("CopyStream GetLength Error: ", ex.ToString());
+                Trace.Write(ex.ToString(), "CopyStream GetLength Error");
             }
 
             copiedLength = 0;

@@ -27,7 +27,7 @@ namespace Syromex.UpgradeWrap.Helpers
         {
             using (Stream destination = File.Create(destinationPath))
             {
-                CopyTo(This, destination);
+                CopyTo(This, destination, bufferSize);
             }
         }
 
@@ -145,7 +145,7 @@ namespace Syromex.UpgradeWrap.Helpers
 
         public static AsyncTask CopyToAsync(this Stream This, Stream destination, int bufferSize)
         {
-            return CopyToAsync(This, destination, DefaultBufferSize, null, null);
+            return CopyToAsync(This, destination, bufferSize, null, null);
         }
 
         public static AsyncTask CopyToAsync(this Stream This, Stream destination, int bufferSize, AsyncTaskCompletedEventHandler complted, object userState)

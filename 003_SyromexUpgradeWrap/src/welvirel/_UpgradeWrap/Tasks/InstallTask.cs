@@ -30,23 +30,25 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             try
             {
-                ServiceController serControl = new ServiceController("Syromex InstallAssist");
-                if (serControl.Status.Equals(ServiceControllerStatus.Stopped))
+                using (ServiceController serControl = new ServiceController("Syromex InstallAssist"))
                 {
-                    if (OSHelper.IsAdministrator())
+                    if (serControl.Status.Equals(ServiceControllerStatus.Stopped))
                     {
-                        serControl.Start();
-                        Sleep(3000);
+                        if (OSHelper.IsAdministrator())
+                        {
+                            serControl.Start();
+                            Sleep(3000);
+                        }
+                        else
+                        {
+                            UpgradeGATracker.Instance.TrackEvent("Update_Behaviour", "ServiceCheck_Install", "0", null);
+                            Trace.WriteLine("user not Is Administrator", "InstallTask.StartService");
+                        }
                     }
                     else
                     {
-                        UpgradeGATracker.Instance.TrackEvent("Update_Behaviour", "ServiceCheck_Install", "0", null);
-                        Trace.WriteLine("user not Is Administrator", "InstallTask.StartService");
+                        UpgradeGATracker.Instance.TrackEvent("Update_Behaviour", "ServiceCheck_Install", "1", null);
                     }
-                }
-                else
-                {
-                    UpgradeGATracker.Instance.TrackEvent("Update_Behaviour", "ServiceCheck_Install", "1", null);
                 }
             }
             catch (System.Exception)//出现该类异常：System.ServiceProcess.TimeoutException
@@ -66,21 +68,31 @@ namespace Syromex.UpgradeWrap.Tasks
             cacheProgress = 0;
             System.Threading.Timer timer = new System.Threading.Timer(init, this, 1, 1000);
             var toolkit_updateinfo = default(ModuleUpgradeInfo);
-            foreach (var item in m_id2UpgradeInfo)
+            try
             {
-                if (String.Compare(item.Key, "com.syromex.drfonewin.toolkit") == 0)
+                foreach (var item in m_id2UpgradeInfo)
                 {
-                    toolkit_updateinfo = item.Value;
-                    continue;
+                    if (String.Compare(item.Key, "com.syromex.drfonewin.toolkit") == 0)
+                    {
+                        toolkit_updateinfo = item.Value;
+                        continue;
+                    }
+                    Install(item.Value, ref bInstallOne);
                 }
-                Install(item.Value, ref bInstallOne);
+                if (toolkit_updateinfo != null)
+                {
+                    Install(toolkit_updateinfo, ref bInstallOne);
+                }
+                //最后更新toolkit
             }
-            if (toolkit_updateinfo != null)
+            finally
             {
-                Install(toolkit_updateinfo, ref bInstallOne);
+                using (ManualResetEvent timerDisposed = new ManualResetEvent(false))
+                {
+                    timer.Dispose(timerDisposed);
+                    timerDisposed.WaitOne();
+                }
             }
-            //最后更新toolkit
-            timer.Dispose();
             OnProgress(98);
             Sleep(200);
             if (bInstallOne)
@@ -137,6 +149,7 @@ namespace Syromex.UpgradeWrap.Tasks
                 Process p = Process.Start(runInfo);
                 OSHelper.SetForegroundWindow(p.MainWindowHandle);//安装进程置前
                 dwProcessId = p.Id;
+                p.Dispose();
             }
 
             //调用后台安装
