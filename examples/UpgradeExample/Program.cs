@@ -15,7 +15,7 @@ namespace UpgradeExample
     {
         private static int Main(string[] args)
         {
-            if (args.Length < 2)
+            if (args.Length < 2 || Array.FindIndex(args, 1, a => a.IndexOf('=') < 0) >= 0)
             {
                 Console.WriteLine("usage: UpgradeExample.exe app_id module=version [module=version ...]");
                 return 2;
