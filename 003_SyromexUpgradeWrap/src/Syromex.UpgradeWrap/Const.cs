@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace System
+namespace Syromex.UpgradeWrap
 {
     sealed class Const
     {
