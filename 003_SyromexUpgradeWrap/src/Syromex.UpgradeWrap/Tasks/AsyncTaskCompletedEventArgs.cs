@@ -5,7 +5,7 @@ using Syromex.UpgradeWrap.Helpers;
 namespace Syromex.UpgradeWrap.Tasks
 {
     [ComImport]
-    [Guid("8C976AA4-BCDA-47E0-9795-ADB1CEC4DA90")]
+    [Guid(TasksConst.Guid_AsyncTaskCompletedEventArgs)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface AsyncTaskCompletedEventArgs
     {

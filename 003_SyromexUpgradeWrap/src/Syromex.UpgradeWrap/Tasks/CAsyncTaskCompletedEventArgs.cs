@@ -6,7 +6,7 @@ namespace Syromex.UpgradeWrap.Tasks
 {
     [Serializable]
     [ComVisible(false)]
-    [Guid("0793A28C-773C-4008-B4C1-B659FD4CD6AA")]
+    [Guid(TasksConst.Guid_CAsyncTaskCompletedEventArgs)]
 
     public class CAsyncTaskCompletedEventArgs : AsyncTaskCompletedEventArgs
     {

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Syromex.UpgradeWrap.Tasks
 {
     [ComImport]
-    [Guid("4E3A6D91-641A-4356-8EAA-F8013060D8C7")]
+    [Guid(TasksConst.Guid_IAsyncTask)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface IAsyncTask : IAsyncResult, IAsyncTaskEvents
     {

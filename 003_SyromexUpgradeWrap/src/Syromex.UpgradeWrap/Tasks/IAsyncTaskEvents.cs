@@ -4,7 +4,7 @@ using Syromex.UpgradeWrap.Helpers;
 
 namespace Syromex.UpgradeWrap.Tasks
 {
-    [Guid("FD7329C8-492A-4474-A92B-EEDC9E7E216F")]
+    [Guid(TasksConst.Guid_IAsyncTaskEvents)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [ComVisible(false)]
     public interface IAsyncTaskEvents

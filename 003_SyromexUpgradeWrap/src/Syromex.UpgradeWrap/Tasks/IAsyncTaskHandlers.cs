@@ -5,7 +5,7 @@ using Syromex.UpgradeWrap.Helpers;
 namespace Syromex.UpgradeWrap.Tasks
 {
     [ComImport]
-    [Guid("8E5A4141-E55F-4CFB-B134-4895E0E08E06")]
+    [Guid(TasksConst.Guid_IAsyncTaskHandlers)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [ComVisible(true)]
     public interface IAsyncTaskHandlers

@@ -5,7 +5,7 @@ using Syromex.UpgradeWrap.Helpers;
 namespace Syromex.UpgradeWrap.Tasks
 {
     [ComImport]
-    [Guid("EC9FDB86-97CB-4D16-9267-D30AD92C2586")]
+    [Guid(TasksConst.Guid_IProgressChangedEventArgs)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface IProgressChangedEventArgs
     {
