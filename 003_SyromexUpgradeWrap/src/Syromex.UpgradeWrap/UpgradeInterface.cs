@@ -301,10 +301,10 @@ namespace Syromex.UpgradeWrap
 
             AddModuleName(ref upgradeDict);
 
-            string phthupgradeinfo = RecordFileHelper.WriteWebModuleUpdatedInfoArg(upgradeDict);
+            string upgradeInfoPath = RecordFileHelper.WriteWebModuleUpdatedInfoArg(upgradeDict);
             SharpUpgrade.DisplayParameters dp = new SharpUpgrade.DisplayParameters();
             dp.hwnd = (int)hwnd;
-            dp.upgradeInfoPath = phthupgradeinfo;
+            dp.upgradeInfoPath = upgradeInfoPath;
             dp.portPath = portPath;
             dp.language = language;
             dp.forced = isforced;
@@ -417,7 +417,7 @@ namespace Syromex.UpgradeWrap
 
         static void ClientFolder()
         {         
-            s_clientFolder = Path.Combine(Path.Combine(RecordFileHelper.AppIdPath, "Client"), "1.0.0.23");
+            s_clientFolder = Path.Combine(Path.Combine(RecordFileHelper.AppIdPath, "Client"), AssemblyInfo.AssemblyVersion);
             if (!Directory.Exists(s_clientFolder))
             {
                 try
@@ -507,7 +507,7 @@ namespace Syromex.UpgradeWrap
                 }
                 if (!string.IsNullOrEmpty(language))
                 {
-                    System.Globalization.CultureInfo c = System.Globalization.CultureInfo.GetCultureInfo(language);
+                    System.Globalization.CultureInfo.GetCultureInfo(language);
                 }
                 if (string.IsNullOrEmpty(language))
                 {
@@ -599,10 +599,10 @@ namespace Syromex.UpgradeWrap
             {
                 arguments = "test";
             }
-            int cc = 0;
+            int processId = 0;
             try
             {
-                cc = ClientSocket.RequestService(packagePath, arguments, portPath); 
+                processId = ClientSocket.RequestService(packagePath, arguments, portPath); 
 
             }
             catch (System.Exception e)
@@ -615,10 +615,10 @@ namespace Syromex.UpgradeWrap
                 {
                     startInfo.Arguments = arguments;
                 }
-                Process pp = Process.Start(startInfo);
-                cc = pp.Id;
+                Process process = Process.Start(startInfo);
+                processId = process.Id;
             }
-            return cc;
+            return processId;
         }
 
         /// <summary>

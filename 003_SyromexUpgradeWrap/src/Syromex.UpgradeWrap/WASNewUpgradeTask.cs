@@ -74,7 +74,7 @@ namespace Syromex.UpgradeWrap
 
             int postCount, fileCount;
             
-            string url = BuildRequestUrl(out fileCount, out postCount);
+            string url = BuildRequestUrl(out postCount, out fileCount);
 
             if (this.isSaveResponse)
             {
@@ -103,7 +103,7 @@ namespace Syromex.UpgradeWrap
                     icode = curl.Perform();
                 }
                     
-                if ((int)icode == 0)
+                if (icode == CurlCode.Ok)
                 {
                     success = CheckResponse(this.strResponse);
                 }
@@ -111,12 +111,12 @@ namespace Syromex.UpgradeWrap
                 {
                     ErrorCode = (int)icode;
                     ErrorText = icode.ToString();
-                    Trace.WriteLine("ErrorCode " + ErrorCode + ",ErrorText:" + ErrorText, "AppNewUpgradeTask.OnWork");
+                    Trace.WriteLine("ErrorCode " + ErrorCode + ",ErrorText:" + ErrorText, "WASNewUpgradeTask.OnWork");
                 }
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(ex.ToString(), "AppNewUpgradeTask.OnWork");
+                Trace.WriteLine(ex.ToString(), "WASNewUpgradeTask.OnWork");
             }
 
             if (success)
@@ -134,7 +134,7 @@ namespace Syromex.UpgradeWrap
         protected virtual bool CheckResponse(string response)
         {
             bool bOk = false;
-            Trace.WriteLine(response, "AppNewUpgradeTask.CheckResponse");
+            Trace.WriteLine(response, "WASNewUpgradeTask.CheckResponse");
             JsonSerializerSettings settings = new JsonSerializerSettings();
             settings.DateTimeZoneHandling = DateTimeZoneHandling.Utc;
             settings.DateFormatHandling = DateFormatHandling.IsoDateFormat;
@@ -151,7 +151,7 @@ namespace Syromex.UpgradeWrap
                 catch (System.Exception ex)
                 {
                     ErrorText = ex.Message;
-                    Trace.WriteLine(ex, "AppNewUpgradeTask.CheckResponse.Exception");
+                    Trace.WriteLine(ex, "WASNewUpgradeTask.CheckResponse.Exception");
                     // 解析的时候出错，有可能是最后那个字母有问题，去掉最后的字母再尝试转换 (ex. 一次HttpWebRequest读取完成后，最后一个字节丢失)
                     if (!blastRetry && response.StartsWith("{", StringComparison.Ordinal) && !response.EndsWith("}", StringComparison.Ordinal))
                     {

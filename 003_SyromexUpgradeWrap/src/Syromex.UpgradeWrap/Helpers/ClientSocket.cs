@@ -10,12 +10,12 @@ namespace Syromex.UpgradeWrap.Helpers
     {
         public static int RequestService(string packagePath, string arguments, string portPath)
         {
-            int cc = 0;
+            int processId = 0;
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
-                string PortFilePath = File.ReadAllText(Path.Combine(portPath, "port"));
-                int port = Int32.Parse(PortFilePath);
-                IPEndPoint ip = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
+                string portText = File.ReadAllText(Path.Combine(portPath, "port"));
+                int port = Int32.Parse(portText);
+                IPEndPoint ip = new IPEndPoint(IPAddress.Loopback, port);
 
                 EndPoint serverEP = ip;
                 if (string.IsNullOrEmpty(arguments))
@@ -27,18 +27,18 @@ namespace Syromex.UpgradeWrap.Helpers
                 socket.SendTo(data, serverEP);
 
                 byte[] recvData = new byte[1024];
-                int data1 = socket.ReceiveFrom(recvData, ref serverEP);
-                var receiveMsg = System.Text.Encoding.ASCII.GetString(recvData, 0, data1);
+                int receivedLength = socket.ReceiveFrom(recvData, ref serverEP);
+                var receiveMsg = System.Text.Encoding.ASCII.GetString(recvData, 0, receivedLength);
                 System.Diagnostics.Trace.WriteLine("Server: " + receiveMsg, "ClientSocket.RequestService");
 
                 //ret <ok>:1234 or <err> procId must be not 0
                 if (receiveMsg.Contains("<ok>:"))
                 {
                     var PidText = receiveMsg.Replace("<ok>:", "");
-                    cc = Int32.Parse(PidText);
+                    processId = Int32.Parse(PidText);
                 }
             }
-            return cc;
+            return processId;
         }
     }
 }

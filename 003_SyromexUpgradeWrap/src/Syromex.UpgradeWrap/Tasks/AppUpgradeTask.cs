@@ -65,10 +65,10 @@ namespace Syromex.UpgradeWrap.Tasks
                     if (bRet)
                     {
                         System.Diagnostics.Trace.WriteLine("start InstallTask.", "AppUpgradeTask.OnWork");
-                        InstallTask it = new InstallTask(portPath, downloadTask.DownloadDir, filter);
-                        it.ProgressChanged += new IProgressChangedEventHandler(installTask_ProgressChanged);
-                        it.Completed += new AsyncTaskCompletedEventHandler(installTask_Completed);
-                        bRet = this.ExecuteTask(it);
+                        InstallTask installTask = new InstallTask(portPath, downloadTask.DownloadDir, filter);
+                        installTask.ProgressChanged += new IProgressChangedEventHandler(installTask_ProgressChanged);
+                        installTask.Completed += new AsyncTaskCompletedEventHandler(installTask_Completed);
+                        bRet = this.ExecuteTask(installTask);
                     }
                 }
 

@@ -116,10 +116,10 @@ namespace Syromex.UpgradeWrap.Tasks
                 return;
             }
 
-            int start_util_now = Environment.TickCount;
+            int startTick = Environment.TickCount;
             while (!this.IsCancelled &&
                    !this.IsCompleted &&
-                   (unchecked(Environment.TickCount - start_util_now) < millisecondsTimeout))
+                   (unchecked(Environment.TickCount - startTick) < millisecondsTimeout))
             {
                 this.WaitDoneInternal(SleepPeriod);
             }
@@ -171,29 +171,25 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             add
             {
-                EventHandler eh = canceling;
-                EventHandler eh2;
+                EventHandler current = canceling;
+                EventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3;
-                    eh3 = (EventHandler)Delegate.Combine(eh2, value);
-                    eh = Interlocked.CompareExchange(ref canceling, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref canceling, (EventHandler)Delegate.Combine(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
             remove
             {
-                EventHandler eh = canceling;
-                EventHandler eh2;
+                EventHandler current = canceling;
+                EventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3;
-                    eh3 = (EventHandler)Delegate.Remove(eh2, value);
-                    eh = Interlocked.CompareExchange(ref canceling, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref canceling, (EventHandler)Delegate.Remove(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
         }
 
@@ -208,29 +204,25 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             add
             {
-                EventHandler eh = stateChanged;
-                EventHandler eh2;
+                EventHandler current = stateChanged;
+                EventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3;
-                    eh3 = (EventHandler)Delegate.Combine(eh2, value);
-                    eh = Interlocked.CompareExchange(ref stateChanged, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref stateChanged, (EventHandler)Delegate.Combine(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
             remove
             {
-                EventHandler eh = stateChanged;
-                EventHandler eh2;
+                EventHandler current = stateChanged;
+                EventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3;
-                    eh3 = (EventHandler)Delegate.Remove(eh2, value);
-                    eh = Interlocked.CompareExchange(ref stateChanged, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref stateChanged, (EventHandler)Delegate.Remove(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
         }
 
@@ -245,29 +237,25 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             add
             {
-                IProgressChangedEventHandler eh = progressChanged;
-                IProgressChangedEventHandler eh2;
+                IProgressChangedEventHandler current = progressChanged;
+                IProgressChangedEventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    IProgressChangedEventHandler eh3;
-                    eh3 = (IProgressChangedEventHandler)Delegate.Combine(eh2, value);
-                    eh = Interlocked.CompareExchange(ref progressChanged, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref progressChanged, (IProgressChangedEventHandler)Delegate.Combine(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
             remove
             {
-                IProgressChangedEventHandler eh = progressChanged;
-                IProgressChangedEventHandler eh2;
+                IProgressChangedEventHandler current = progressChanged;
+                IProgressChangedEventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    IProgressChangedEventHandler eh3;
-                    eh3 = (IProgressChangedEventHandler)Delegate.Remove(eh2, value);
-                    eh = Interlocked.CompareExchange(ref progressChanged, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref progressChanged, (IProgressChangedEventHandler)Delegate.Remove(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
         }
 
@@ -395,29 +383,25 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             add
             {
-                EventHandler eh = waiting;
-                EventHandler eh2;
+                EventHandler current = waiting;
+                EventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3;
-                    eh3 = (EventHandler)Delegate.Combine(eh2, value);
-                    eh = Interlocked.CompareExchange(ref waiting, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref waiting, (EventHandler)Delegate.Combine(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
             remove
             {
-                EventHandler eh = waiting;
-                EventHandler eh2;
+                EventHandler current = waiting;
+                EventHandler original;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3;
-                    eh3 = (EventHandler)Delegate.Remove(eh2, value);
-                    eh = Interlocked.CompareExchange(ref waiting, eh3, eh2);
+                    original = current;
+                    current = Interlocked.CompareExchange(ref waiting, (EventHandler)Delegate.Remove(original, value), original);
 
-                } while (eh != eh2);
+                } while (current != original);
             }
         }
 

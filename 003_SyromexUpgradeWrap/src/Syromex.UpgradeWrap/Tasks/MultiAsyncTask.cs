@@ -45,18 +45,18 @@ namespace Syromex.UpgradeWrap.Tasks
 
                     task.ProgressChanged += new IProgressChangedEventHandler(OnTaskProgressChanged);
 
-                    AsyncTask at = task as AsyncTask;
-                    if (at != null)
+                    AsyncTask asyncTask = task as AsyncTask;
+                    if (asyncTask != null)
                     {
-                        at.Completed += new AsyncTaskCompletedEventHandler(OnItemCompleted);
-                        at.Start(true);
+                        asyncTask.Completed += new AsyncTaskCompletedEventHandler(OnItemCompleted);
+                        asyncTask.Start(true);
 
-                        if (!at.IsSuccess)
+                        if (!asyncTask.IsSuccess)
                         {
                             IsSuccess = false;
-                            error = at.Error;
-                            errorCode = at.ErrorCode;
-                            ErrorText = at.ErrorText;
+                            error = asyncTask.Error;
+                            errorCode = asyncTask.ErrorCode;
+                            ErrorText = asyncTask.ErrorText;
                         }
                     }
                     else
